@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Quasarel.Telemetry.Agent;
+
+public partial class App : Application
+{
+}
