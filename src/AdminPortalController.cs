@@ -1,8 +1,6 @@
 /*
  * Dashboard snapshot and request shapes for changing drivers and convoys.
  */
-using Quasarel.Telemetry.Shared;
-
 namespace Quasarel.Telemetry.Agent;
 
 internal sealed record PortalDashboardResponse(

@@ -1203,7 +1203,7 @@ public partial class MainWindow : Window
             var url = TachographWebhookUrlPasswordBox.Password;
             var request = new UpdateTachographWebhookSettingsRequest(
                 url,
-                ClearTachographWebhookUrl: ClearTachographWebhookUrlCheckBox.IsChecked == true
+                ClearWebhookUrl: ClearTachographWebhookUrlCheckBox.IsChecked == true
                     && string.IsNullOrWhiteSpace(url),
                 Enabled: TachographWebhooksEnabledCheckBox.IsChecked == true,
                 NotifyShiftEnd: TachographNotifyShiftEndCheckBox.IsChecked == true,
@@ -1721,7 +1721,7 @@ public partial class MainWindow : Window
         // Age is Environment.TickCount64 minus the snapshot's stamp; older than 2500 ms, negative,
         // or a stopped game also counts as no data, e.g. a snapshot stamped 3000 ms ago is
         // dropped.
-        var snapshotAge = Environment.TickCount64 - candidate.UpdatedAtMilliseconds;
+        var snapshotAge = Environment.TickCount64 - (long)candidate.UpdatedAtMilliseconds;
         if (snapshotAge < 0 || snapshotAge > 2500 || candidate.GameRunning == 0)
         {
             _latestSnapshot = null;
@@ -1940,7 +1940,7 @@ public partial class MainWindow : Window
         {
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var loginUrl = "https://telemetrie.portal.example/auth/discord/login" +
+            var loginUrl = new Uri(PortalAddress.Resolve("https://telemetrie.portal.example/"), "auth/discord/login").AbsoluteUri +
                 $"?clientState={Uri.EscapeDataString(clientState)}" +
                 $"&codeChallenge={Uri.EscapeDataString(codeChallenge)}" +
                 $"&callbackPort={port}" +
@@ -2333,7 +2333,7 @@ public partial class MainWindow : Window
             // missing snapshot gets age long.MaxValue and fails.
             var result = _telemetryReader.Read();
             var snapshotAge = result.Snapshot is { } snapshot
-                ? Environment.TickCount64 - snapshot.UpdatedAtMilliseconds
+                ? Environment.TickCount64 - (long)snapshot.UpdatedAtMilliseconds
                 : long.MaxValue;
             if (result.Snapshot is not { ProtocolVersion: 11 } telemetrySnapshot
                 || telemetrySnapshot.GameRunning == 0

@@ -18,6 +18,12 @@ internal sealed class OverlayPreferences
 
     public OverlayPosition Position { get; set; }
 
+    public bool OverlayEnabled { get; set; }
+
+    public bool StartWithWindows { get; set; }
+
+    public bool TelemetrySharingEnabled { get; set; }
+
     public static OverlayPreferences Load()
     {
         string path = GetSettingsPath();

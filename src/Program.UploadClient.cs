@@ -8,6 +8,7 @@
  * Reading methods deserialize the body and throw a JsonException with a German message when the
  * body is the JSON literal null.
  */
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -30,7 +31,7 @@ internal sealed class TelemetryUploadClient
     /// </summary>
     private static readonly HttpClient HttpClient = new()
     {
-        BaseAddress = new Uri("https://portal.example/"),
+        BaseAddress = PortalAddress.Resolve("https://portal.example/"),
         Timeout = TimeSpan.FromSeconds(4)
     };
 

@@ -9,6 +9,7 @@
  * fields that Save writes to a JSON file and that Load restores in the constructor. The first
  * Update then settles the offline gap through RecoverElapsedTime.
  */
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
