@@ -56,7 +56,8 @@ var header = new Ets2TelemetryHeader
     NavigationTimeSeconds = Number("nav-min", 0) * 60,
     OdometerKm = Number("odometer", 100000),
     HasWorldPosition = 1,
-    JobDeliveredAtUtcMilliseconds = (ulong)Number("delivered-at", 0),
+    // A float would round epoch milliseconds by minutes, so the delivery time is parsed whole.
+    JobDeliveredAtUtcMilliseconds = ulong.TryParse(values.GetValueOrDefault("delivered-at"), out var deliveredAt) ? deliveredAt : 0,
 };
 
 using var mapping = MemoryMappedFile.CreateOrOpen(MappingName, sizeof(int) + buffer.Length);
