@@ -33,15 +33,16 @@ for (var i = 0; i < textFields.Length; i++)
 }
 
 var cargo = values.GetValueOrDefault("cargo", "");
+var speedKph = Number("speed", 0);
 var header = new Ets2TelemetryHeader
 {
     ProtocolVersion = 11,
     GameId = values.GetValueOrDefault("game", "ets2") == "ats" ? 2u : 1u,
     GameRunning = 1,
     Paused = Number("paused", 0) != 0 ? 1 : 0,
-    SpeedMetersPerSecond = Number("speed", 0) / 3.6f,
-    EngineRpm = Number("speed", 0) > 0 ? 1200 : 650,
-    Gear = Number("speed", 0) > 0 ? 8 : 0,
+    SpeedMetersPerSecond = speedKph / 3.6f,
+    EngineRpm = speedKph > 0 ? 1200 : 650,
+    Gear = speedKph > 0 ? 8 : 0,
     CruiseControlMetersPerSecond = Number("cruise", 0) / 3.6f,
     FuelLiters = Number("fuel", 400),
     FuelCapacityLiters = Number("fuel-capacity", 800),
