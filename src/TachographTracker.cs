@@ -849,7 +849,7 @@ internal sealed class TachographTracker
         try
         {
             var document = JsonSerializer.Deserialize<TachographDocument>(
-                File.ReadAllText(_path));
+                File.ReadAllText(_path), JsonOptions);
             if (document?.Version != 1
                 || document.CurrentDay.DrivingSeconds < 0
                 || document.CurrentDay.AvailabilitySeconds < 0
