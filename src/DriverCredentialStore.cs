@@ -48,9 +48,16 @@ internal static class DriverCredentialStore
     }
 
     /// <summary>
-    /// A missing file is no error.
+    /// A missing file or folder is no error.
     /// </summary>
-    public static void Delete() => File.Delete(GetPath());
+    public static void Delete()
+    {
+        string path = GetPath();
+        if (File.Exists(path))
+        {
+            File.Delete(path);
+        }
+    }
 
     private static string GetPath()
     {
