@@ -371,10 +371,10 @@ internal sealed class TachographTracker
                 && _activity == TachographActivity.Break
                 && _gameId is not null)
         {
-            var remainingRequiredBreak = Math.Max(
-                0, FullBreakSeconds - _splitBreakProgressSeconds);
+            // Split progress already holds a break of 15 minutes or more, so the break is measured
+            // against what was still required when it began.
             var remainingUntilFullBreak = Math.Max(
-                0, remainingRequiredBreak - _currentBreakSystemSeconds);
+                0, _currentBreakRequiredSeconds - _currentBreakSystemSeconds);
             var recoveredEnd = _lastUpdatedUtc.AddSeconds(
                 remainingUntilFullBreak / _timeFactors.BreakFactor);
             if (recoveredEnd > nowUtc)
@@ -654,7 +654,10 @@ internal sealed class TachographTracker
         {
             CompleteBreakRequirement();
         }
-        else if (_currentBreakSystemSeconds >= MinimumSplitBreakSeconds)
+        // Progress of 0 after the 15-minute mark means this break already completed the
+        // requirement; its further seconds start no new first part.
+        else if (_currentBreakSystemSeconds >= MinimumSplitBreakSeconds
+            && (previousBreakSystemSeconds < MinimumSplitBreakSeconds || _splitBreakProgressSeconds > 0))
         {
             var newSeconds = previousBreakSystemSeconds < MinimumSplitBreakSeconds
                 ? _currentBreakSystemSeconds

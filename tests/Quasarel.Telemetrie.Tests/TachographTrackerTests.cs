@@ -79,8 +79,10 @@ public class TachographTrackerTests
         Assert.Equal(1800, tracker.Status.NextBreakRequiredSeconds, 3);
         Assert.Equal(4.5 * 3600 - 210 * 60, tracker.Status.NextBreakInSeconds, 3);
 
+        // The second part runs 40 minutes; what passes the 30 it needs starts no new first part.
         Then(Snapshot(engine: 0), 10);
-        Then(Snapshot(speed: 20), 30);
+        Then(Snapshot(engine: 0), 30);
+        Then(Snapshot(speed: 20), 10);
         Assert.Equal(4.5 * 3600, tracker.Status.NextBreakInSeconds, 3);
         Assert.Equal(2700, tracker.Status.NextBreakRequiredSeconds, 3);
     }
@@ -135,5 +137,20 @@ public class TachographTrackerTests
         Assert.Equal(2700, day.BreakSeconds, 3);
         Assert.Equal(4.5 * 3600, restarted.Status.NextBreakInSeconds, 3);
         Assert.Equal(1, restarted.Status.TimeFactors.BreakFactor);
+    }
+
+    [Fact]
+    public void A_break_past_15_minutes_at_exit_is_counted_once_when_completed_offline()
+    {
+        var tracker = NewTrackerWithUnitFactors();
+        tracker.Update(Snapshot(speed: 20), Start);
+        tracker.Update(Snapshot(engine: 0), Start.AddHours(1));
+        tracker.Update(Snapshot(engine: 0), Start.AddHours(1).AddMinutes(20));
+
+        var restarted = new TachographTracker();
+        restarted.Update(Snapshot(engine: 0), Start.AddHours(3));
+
+        Assert.Equal(2700, restarted.Status.CurrentDay.BreakSeconds, 3);
+        Assert.Equal(4.5 * 3600, restarted.Status.NextBreakInSeconds, 3);
     }
 }
