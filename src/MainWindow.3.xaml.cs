@@ -386,6 +386,9 @@ public partial class MainWindow : Window
         {
             if (exception is HttpRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized })
             {
+                _telemetrySharingEnabled = false;
+                _telemetryUploadTimer.Stop();
+                SetTelemetryConsent(false);
                 ForgetDriverCredential("Die Kopplung ist serverseitig nicht mehr gültig. Lokale Fahrerdaten wurden entfernt.");
                 return false;
             }

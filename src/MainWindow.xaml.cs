@@ -2002,7 +2002,8 @@ public partial class MainWindow : Window
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException
             or SocketException or Win32Exception or FormatException or JsonException
-            or OperationCanceledException or UnauthorizedAccessException or InvalidOperationException)
+            or OperationCanceledException or UnauthorizedAccessException or InvalidOperationException
+            or InvalidDataException or CryptographicException)
         {
             TelemetryStatusText.Text = "Discord-Anmeldung fehlgeschlagen: " + exception.Message;
         }
@@ -2413,6 +2414,9 @@ public partial class MainWindow : Window
         }
         catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Unauthorized)
         {
+            _telemetrySharingEnabled = false;
+            _telemetryUploadTimer.Stop();
+            SetTelemetryConsent(false);
             ForgetDriverCredential("Die Discord-Sitzung ist nicht mehr gültig. Lokale Anmeldedaten wurden entfernt.");
             return false;
         }
