@@ -1,9 +1,6 @@
 /*
  * Immutable positional record carrying an access token, driver name and role name.
  */
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace Quasarel.Telemetry.Agent;
 

@@ -1,9 +1,6 @@
 /*
  * Immutable positional record pairing an access token with a driver name.
  */
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace Quasarel.Telemetry.Agent;
 

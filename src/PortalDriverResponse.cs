@@ -3,10 +3,6 @@
  * mostly nullable fields. Each text property checks the online, telemetry and null state it needs,
  * and otherwise returns a fixed placeholder, so none returns null.
  */
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
 
 namespace Quasarel.Telemetry.Agent;
 

@@ -2,9 +2,6 @@
  * Immutable records hold one duty day's tachograph totals, its break events with split-break
  * details, and factors for scaling driving, work and break time.
  */
-using Microsoft.Win32;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 
 namespace Quasarel.Telemetry.Agent;
 

@@ -4,10 +4,6 @@
  * optional break events and split-break state.
  */
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Quasarel.Telemetry.Agent
 {
@@ -36,8 +32,7 @@ namespace Quasarel.Telemetry.Agent
         double? MaximumSpeedKph,
         string TruckCountry)
     {
-
-    public string DeliveryTimestampText => EndedUtc is DateTimeOffset endedUtc
+        public string DeliveryTimestampText => EndedUtc is DateTimeOffset endedUtc
             ? $"✓ {TelemetryFormatting.FormatBerlinDateTime(endedUtc)}"
             : "--";
 
@@ -85,7 +80,7 @@ namespace Quasarel.Telemetry.Agent
         double AvailabilitySeconds,
         double BreakSeconds,
         DateTimeOffset UpdatedAtUtc,
-        System.Collections.Generic.IReadOnlyList<TachographBreakEvent>? BreakEvents = null,
+        IReadOnlyList<TachographBreakEvent>? BreakEvents = null,
         double DrivingSinceLastBreakSeconds = 0.0,
         bool FirstSplitBreakTaken = false,
         string? TruckPlate = null);

@@ -2,9 +2,6 @@
  * Immutable records hold convoy state, with its members nested as a list, and the outcome of an
  * update check.
  */
-using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.Http.Json;
 namespace Quasarel.Telemetry.Agent;
 
 /// <summary>
