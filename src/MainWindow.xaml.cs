@@ -154,8 +154,8 @@ public partial class MainWindow : Window
         AddConvoyMemberSelector.ItemsSource = _activePortalDrivers;
         // Default limit source until a convoy state arrives from the server.
         SpeedLimitSourceSelector.SelectedValue = "manual";
-        Title = "QUASAREL Pulse";
-        ClientBrandText.Text = "QUASAREL Pulse";
+        Title = ClientIdentity.WindowTitle;
+        ClientBrandText.Text = ClientIdentity.DisplayName;
         ClientChannelText.Text = ClientIdentity.IsBeta ? "ETS2 / ATS Telemetrie · Beta" : "ETS2 / ATS Telemetrie";
         // The one-time-code pairing controls stay hidden; sign-in goes through the browser button
         // instead.
@@ -219,7 +219,7 @@ public partial class MainWindow : Window
         _trayIcon = new WinForms.NotifyIcon
         {
             Icon = _trayIconImage,
-            Text = "QUASAREL Pulse",
+            Text = ClientIdentity.DisplayName,
             ContextMenuStrip = _trayContextMenu,
             Visible = true
         };
@@ -1709,7 +1709,7 @@ public partial class MainWindow : Window
     {
         var result = _telemetryReader.Read();
         // A read error or any protocol version other than 11 is treated as no game.
-        if (result.Error is not null || result.Snapshot is not { ProtocolVersion: 11 } candidate)
+        if (result.Error is not null || result.Snapshot is not { ProtocolVersion: Ets2TelemetryReader.ProtocolVersion } candidate)
         {
             _latestSnapshot = null;
             UpdateTachographLiveDetails(null);
@@ -1858,11 +1858,11 @@ public partial class MainWindow : Window
         {
             var executablePath = Environment.ProcessPath
                 ?? throw new InvalidOperationException("Der Pfad des Client-Programms konnte nicht ermittelt werden.");
-            runKey.SetValue("QUASAREL Telemetrie", $"\"{executablePath}\" --tray");
+            runKey.SetValue(ClientIdentity.RunValueName, $"\"{executablePath}\" --tray");
             return;
         }
 
-        runKey.DeleteValue("QUASAREL Telemetrie", false);
+        runKey.DeleteValue(ClientIdentity.RunValueName, false);
     }
 
     /// <summary>
@@ -2336,7 +2336,7 @@ public partial class MainWindow : Window
             var snapshotAge = result.Snapshot is { } snapshot
                 ? Environment.TickCount64 - (long)snapshot.UpdatedAtMilliseconds
                 : long.MaxValue;
-            if (result.Snapshot is not { ProtocolVersion: 11 } telemetrySnapshot
+            if (result.Snapshot is not { ProtocolVersion: Ets2TelemetryReader.ProtocolVersion } telemetrySnapshot
                 || telemetrySnapshot.GameRunning == 0
                 || telemetrySnapshot.GameId is not (>= 1 and <= 2)
                 || snapshotAge < 0

@@ -60,7 +60,7 @@ internal sealed class OverlayPreferences
     {
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "QUASAREL Telemetrie",
+            ClientIdentity.AppDataDirectoryName,
             "OverlaySettings.json");
     }
 }

@@ -146,9 +146,9 @@ internal sealed class TachographTracker
     /// </summary>
     public TachographTracker()
     {
-        _path = global::System.IO.Path.Combine(
+        _path = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "QUASAREL Telemetrie",
+            ClientIdentity.AppDataDirectoryName,
             "Tachograph.json");
         _currentDay = NewDay(GetDutyDate(DateTimeOffset.UtcNow));
         Load();
@@ -239,7 +239,7 @@ internal sealed class TachographTracker
             ? s.GameId switch { 1 => "ets2", 2 => "ats", _ => null }
             : null;
         // The telemetry protocol version must be exactly 11 for the game to count.
-        var hasCompatibleGame = game is not null && snapshot?.ProtocolVersion == 11;
+        var hasCompatibleGame = game is not null && snapshot?.ProtocolVersion == Ets2TelemetryReader.ProtocolVersion;
 
         // The first call after construction settles the offline gap instead of advancing normally.
         // RecoverElapsedTime leaves no session, so the branch below opens one if a game is
