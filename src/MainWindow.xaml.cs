@@ -180,9 +180,9 @@ public partial class MainWindow : Window
             {
                 _tachographTracker = new TachographTracker();
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
             {
-                System.Windows.MessageBox.Show(this, "Der lokale Fahrtenschreiber konnte nicht geladen werden.\n\n" + exception.Message,
+                MessageBox.Show(this, "Der lokale Fahrtenschreiber konnte nicht geladen werden.\n\n" + exception.Message,
                     "Fahrtenschreiber", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
         _trayContextMenu.Items.Add(exitItem);
         // The icon is read from the embedded pack resource; a missing resource throws here and
         // stops construction.
-        var iconResourceInformation = System.Windows.Application.GetResourceStream(
+        var iconResourceInformation = Application.GetResourceStream(
             new Uri("pack://application:,,,/Assets/QUASAREL-Pulse.ico"))
             ?? throw new InvalidOperationException("Das Infobereichsymbol konnte nicht geladen werden.");
         using (iconResourceInformation.Stream)
@@ -232,9 +232,9 @@ public partial class MainWindow : Window
         {
             _overlayPreferences = OverlayPreferences.Load();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 "Die gespeicherte Overlay-Position konnte nicht geladen werden. Standardposition wird verwendet.\n\n"
                 + exception.Message,
                 "Overlay-Einstellungen", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1061,7 +1061,7 @@ public partial class MainWindow : Window
             ApplyTachographTimeFactors(factors);
             TachographSettingsStatusText.Text = $"Global übernommen · {TelemetryFormatting.FormatBerlinTime(factors.UpdatedAtUtc)}";
         }
-        catch (Exception exception) when (exception is HttpRequestException or JsonException or TaskCanceledException or InvalidDataException or IOException or System.UnauthorizedAccessException or ArgumentOutOfRangeException)
+        catch (Exception exception) when (exception is HttpRequestException or JsonException or TaskCanceledException or InvalidDataException or IOException or UnauthorizedAccessException or ArgumentOutOfRangeException)
         {
             // Request and apply errors are only shown in the settings line; the next minute tick
             // tries again.
@@ -1275,7 +1275,7 @@ public partial class MainWindow : Window
             ApplyTachographTimeFactors(factors);
             TachographSettingsStatusText.Text = "Global gespeichert · alle Clients übernehmen es spätestens in 1 Minute.";
         }
-        catch (Exception exception) when (exception is HttpRequestException or JsonException or TaskCanceledException or InvalidDataException or IOException or System.UnauthorizedAccessException or ArgumentOutOfRangeException)
+        catch (Exception exception) when (exception is HttpRequestException or JsonException or TaskCanceledException or InvalidDataException or IOException or UnauthorizedAccessException or ArgumentOutOfRangeException)
         {
             TachographSettingsStatusText.Text = $"Zeitfaktoren konnten nicht vollständig gespeichert und angewendet werden: {exception.Message}";
         }
@@ -1809,7 +1809,7 @@ public partial class MainWindow : Window
             SavePreferences("Die Overlay-Einstellung konnte nicht gespeichert werden.");
             ToggleOverlayButton.Content = "Overlay aktivieren";
             OverlayStatusText.Text = "Overlay konnte nicht gestartet werden.";
-            System.Windows.MessageBox.Show(this, exception.Message, "Overlay konnte nicht gestartet werden",
+            MessageBox.Show(this, exception.Message, "Overlay konnte nicht gestartet werden",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
@@ -1883,7 +1883,7 @@ public partial class MainWindow : Window
 
     private void ShowPreferencesError(string message, Exception exception)
     {
-        System.Windows.MessageBox.Show(this, message + "\n\n" + exception.Message,
+        MessageBox.Show(this, message + "\n\n" + exception.Message,
             "Client-Einstellungen", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
@@ -1907,7 +1907,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            System.Windows.MessageBox.Show(this, "Die Overlay-Position konnte nicht gespeichert werden.\n\n" + exception.Message,
+            MessageBox.Show(this, "Die Overlay-Position konnte nicht gespeichert werden.\n\n" + exception.Message,
                 "Overlay-Einstellungen", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
@@ -2449,7 +2449,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
             this,
             "Du wirst auf diesem Gerät von Discord abgemeldet. Das Fahrerprofil bleibt bestehen. Der Serverstatus wird gelöscht und offene Touren werden als nicht bestätigt beendet. Fortfahren?",
             "Discord abmelden",
@@ -2609,7 +2609,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// The title-bar close only hides to the tray unless one of the exit paths set _allowClose.
     /// </summary>
-    private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
         if (_allowClose)
         {
@@ -2677,7 +2677,7 @@ public partial class MainWindow : Window
             var cleared = await TryClearTelemetryStatusAsync();
             if (!cleared)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "Der Client wird geschlossen, obwohl der Serverstatus nicht gelöscht werden konnte. Bitte öffne den Client erneut und nutze 'Serverstatus löschen', sobald die Verbindung wieder verfügbar ist.",
                     "Serverstatus noch vorhanden",
                     MessageBoxButton.OK,

@@ -33,7 +33,7 @@ internal static class TachographPdfExporter
     {
         using var document = new PdfDocument();
         using var logoStream = CreateWatermarkLogo();
-        using var logo = PdfSharp.Drawing.XImage.FromStream(logoStream);
+        using var logo = XImage.FromStream(logoStream);
         var report = new ReportWriter(document, logo);
 
         report.WriteHeader(driverName, periodName);
@@ -127,7 +127,7 @@ internal static class TachographPdfExporter
     /// </summary>
     private static MemoryStream CreateWatermarkLogo()
     {
-        var resource = System.Windows.Application.GetResourceStream(new("pack://application:,,,/Assets/PulseLogo.PNG", UriKind.Absolute));
+        var resource = Application.GetResourceStream(new("pack://application:,,,/Assets/PulseLogo.PNG", UriKind.Absolute));
         if (resource is null)
         {
             throw new IOException("Das eingebettete QUASAREL-Logo wurde nicht gefunden.");
@@ -163,7 +163,7 @@ internal static class TachographPdfExporter
         }
 
         var outputStream = new MemoryStream();
-        transparentLogo.Save(outputStream, System.Drawing.Imaging.ImageFormat.Png);
+        transparentLogo.Save(outputStream, ImageFormat.Png);
         outputStream.Position = 0;
         return outputStream;
     }
@@ -224,13 +224,12 @@ internal static class TachographPdfExporter
             .ToArray();
         foreach (var item in breaks)
         {
-            var relevantDay = item.Day;
             // Two breaks on one day that both exceed the limit produce identical records, and
             // Distinct collapses them into one line.
             if (item.Break.DrivingBeforeSeconds > DrivingBreakLimitSeconds + 1)
             {
                 deviations.Add(new(
-                    relevantDay.DutyDate,
+                    item.Day.DutyDate,
                     "Die Lenkzeit überschritt 4,5 Stunden, bevor eine ausreichende Pause begann."));
             }
         }
@@ -350,7 +349,7 @@ internal static class TachographPdfExporter
     private sealed class ReportWriter : IDisposable
     {
         private readonly PdfDocument _document;
-        private readonly PdfSharp.Drawing.XImage _logo;
+        private readonly XImage _logo;
         private const double Margin = 11;
         private const double LineHeight = 9;
         private const double LogoSize = 42;
@@ -358,7 +357,7 @@ internal static class TachographPdfExporter
         private PdfPage? _page;
         private double _y;
 
-        public ReportWriter(PdfDocument document, PdfSharp.Drawing.XImage logo)
+        public ReportWriter(PdfDocument document, XImage logo)
         {
             _document = document;
             _logo = logo;

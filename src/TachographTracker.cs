@@ -393,7 +393,7 @@ internal sealed class TachographTracker
         // The open break is closed at the later of the recovered end and the last update, so the
         // event covers the credited offline time and nothing past it.
         if (_activity == TachographActivity.Break
-                && _currentBreakStartedUtc is { } activeBreakStarted)
+                && _currentBreakStartedUtc is not null)
         {
             var closingTime = _currentDay.UpdatedAtUtc > _lastUpdatedUtc
                 ? _currentDay.UpdatedAtUtc
